@@ -131,6 +131,8 @@ namespace uspPluginWrapper.Tests
             pressure.GetValues(4, 1, ref untouched);
             Assert.Equal("untouched", untouched);
             Assert.Throws<Exception>(() => pressure.GetValues(5, 1, ref values));
+            root.GetGroup(0).GetChannel(2).GetValues(0, 3, ref values);
+            Assert.Equal(new sbyte[] { -1, 5, -128 }, Assert.IsType<sbyte[]>(values));
 
             IGroup events = root.GetGroup(1);
             events.GetChannel(2).GetValues(0, 1, ref values);

@@ -186,7 +186,7 @@ namespace TELRAVIK.USI
                 tUsiType type = Api.usiContainerGetType(src, ref stat);
                 switch (type)
                 {
-                    case tUsiType.eInt8Usi: ArrayToObject_<Byte>(Api.usiContainerGetArrayInt8(src, ref stat), size, ref target); break;
+                    case tUsiType.eInt8Usi: ArrayToObject_<SByte>(Api.usiContainerGetArrayInt8(src, ref stat), size, ref target); break;
                     case tUsiType.eInt16Usi: ArrayToObject_<Int16>(Api.usiContainerGetArrayInt16(src, ref stat), size, ref target); break;
                     case tUsiType.eInt32Usi: ArrayToObject_<Int32>(Api.usiContainerGetArrayInt32(src, ref stat), size, ref target); break;
                     case tUsiType.eInt64Usi: ArrayToObject_<Int64>(Api.usiContainerGetArrayInt64(src, ref stat), size, ref target); break;
