@@ -143,5 +143,13 @@ namespace uspPluginWrapper.Tests
             Assert.Equal(new[] { new DateTime(2024, 5, 6, 7, 8, 9, 250), new DateTime(2024, 5, 6, 7, 8, 10, 500) }, Assert.IsType<DateTime[]>(values));
             root.Close();
         }
+
+        [Fact]
+        public void ClosesARootOpenedByTheIndexer()
+        {
+            IRoot root = new RootFactory().Get();
+            root.OpenedByIndexer(0);
+            root.Close();
+        }
     }
 }

@@ -50,7 +50,7 @@ namespace uspPluginWrapper
         {
             // Every other member reads through tdm_, so none of them may be called after Close or
             // before Initialize.
-            tdm_.Close();
+            tdm_?.Close();
         }
 
         /// <summary>
