@@ -536,7 +536,7 @@ extern "C"
         values->items.assign(items.begin() + skip, items.begin() + skip + std::min<uint64_t>(count, items.size() - skip));
         if (from->asText && values->type == eTimeUsi)
         {
-            usiContainerChangeType(values, eStringUsi, status);
+            usiContainerChangeType(static_cast<Handle*>(values), eStringUsi, status);
         }
         return static_cast<Handle*>(values);
     }
