@@ -61,7 +61,7 @@ namespace TELRAVIK.USI
         /// </summary>
         public void Close()
         {
-            if (alreadyOpen_)
+            if (alreadyOpen_ || 0 != keys_.Count)
             {
                 foreach (System.Collections.Generic.KeyValuePair<int, System.IntPtr> k in keys_)
                 {
@@ -69,6 +69,7 @@ namespace TELRAVIK.USI
                 }
                 keys_.Clear();
                 alreadyOpen_ = false;
+                environment_ = 0;
             }
         }
 
