@@ -96,15 +96,15 @@ namespace TELRAVIK.USI
 
         /// <summary>
         /// Copies size native elements of type T into a managed array. Element i is read at base +
-        /// i * SizeOf(T); for example, with double, element 3 starts 24 bytes past arrray.
+        /// i * SizeOf(T); for example, with double, element 3 starts 24 bytes past array.
         /// </summary>
-        private static void ArrayToObject_<T>(IntPtr arrray, uint size, ref object target)
+        private static void ArrayToObject_<T>(IntPtr array, uint size, ref object target)
         {
             T[] arr = new T[0];
             Array.Resize<T>(ref arr, (int)size);
             for (uint i = 0; i < size; i++)
             {
-                T arrElem = (T)Marshal.PtrToStructure(new IntPtr(arrray.ToInt64() + i * Marshal.SizeOf(typeof(T))), typeof(T));
+                T arrElem = (T)Marshal.PtrToStructure(new IntPtr(array.ToInt64() + i * Marshal.SizeOf(typeof(T))), typeof(T));
                 arr[i] = arrElem;
             }
             target = arr;
@@ -121,9 +121,9 @@ namespace TELRAVIK.USI
             {
                 throw new System.ApplicationException("USI: String has no string pointer!");
             }
-            tUsiString land = (tUsiString)Marshal.PtrToStructure(usString, typeof(tUsiString));
+            tUsiString str = (tUsiString)Marshal.PtrToStructure(usString, typeof(tUsiString));
 
-            return land.begin;
+            return str.begin;
         }
 
         /// <summary>
