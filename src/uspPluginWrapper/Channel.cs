@@ -80,7 +80,7 @@ namespace uspPluginWrapper
 
             // The subtraction cannot underflow because of the check above. For example, a length
             // of 100, a skip of 90 and a take of 20 give a read of 10.
-            int read = (int)Math.Min((ulong)numberToTake, length - numberToSkip);
+            int read = (int)Math.Min(numberToTake, length - numberToSkip);
             // When the skip equals the length, or the take is zero, nothing is read and
             // valueContainer keeps whatever it held on entry.
             if (read == 0)
@@ -88,18 +88,18 @@ namespace uspPluginWrapper
                 return;
             }
 
-            valueContainer = (System.Object)tdm_.ChannelGetValues(channelId_, numberToSkip, Convert.ToUInt64(read));
+            valueContainer = tdm_.ChannelGetValues(channelId_, numberToSkip, Convert.ToUInt64(read));
         }
 
         public uint IsImplicit()
         {
             // 0 tells the host the values are stored explicitly rather than computed.
-            return (uint)0;
+            return 0;
         }
 
         public uint IsRawLinear(double offset, double factor)
         {
-            return (uint)0;
+            return 0;
         }
 
         public ulong GetFlagsLength()
@@ -141,7 +141,7 @@ namespace uspPluginWrapper
         public uint GetCustomProperty(uint propertyIndex, ref string propertyName, ref object propertyValue)
         {
             Utils.InitCustomProperties(tdm_, channelId_, ref propNames_);
-            return (uint)Utils.GetCustomProperty(tdm_, channelId_, propNames_, propertyIndex, ref propertyName, ref propertyValue);
+            return Utils.GetCustomProperty(tdm_, channelId_, propNames_, propertyIndex, ref propertyName, ref propertyValue);
         }
     }
 }

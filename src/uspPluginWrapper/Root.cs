@@ -165,9 +165,7 @@ namespace uspPluginWrapper
         public IGroup GetGroup(uint groupIndex)
         {
             Utils.InitRelation(tdm_, store_, Constants.channelgroups, ref groupIds_);
-            // Widened to ulong before comparing so the unsigned index never wraps against the
-            // signed length.
-            if ((ulong)groupIndex >= (ulong)(groupIds_.Length))
+            if (groupIndex >= groupIds_.Length)
             {
                 throw new Exception("Illegal group index!");
             }
