@@ -32,7 +32,7 @@ namespace uspPluginWrapper
         public string GetUnit()
         {
             //  The USI method ChannelGetUnit seems to be broken - some channels have no unit - get the property
-            object result = tdm_.ElementGetPropertyValue(channelId_, "unit_string");
+            object result = tdm_.ElementGetPropertyValue(channelId_, Constants.unit);
             // A null or bare object result is treated as no unit and gives an empty string.
             return result != null && result.GetType() != typeof(System.Object) ? result.ToString() : "";
         }
@@ -42,7 +42,7 @@ namespace uspPluginWrapper
             //  The USI method ChannelGetDataRange seems to be broken (seem to return the min and max for the 
             //  entire TDMS file not just this channel).
             //  Get from the properties instead.
-            object result = tdm_.ElementGetPropertyValue(channelId_, "minimum");
+            object result = tdm_.ElementGetPropertyValue(channelId_, Constants.minimum);
             // A missing value, a bare object or a non-convertible value all give NaN rather than
             // throwing.
             return result != null && result.GetType() != typeof(System.Object) && result is IConvertible ? ((IConvertible)result).ToDouble(null) : double.NaN;
@@ -53,7 +53,7 @@ namespace uspPluginWrapper
             //  The USI method ChannelGetDataRange seems to be broken (seem to return the min and max for the 
             //  entire TDMS file not just this channel).
             //  Get from the properties instead.
-            object result = tdm_.ElementGetPropertyValue(channelId_, "maximum");
+            object result = tdm_.ElementGetPropertyValue(channelId_, Constants.maximum);
             return result != null && result.GetType() != typeof(System.Object) && result is IConvertible ? ((IConvertible)result).ToDouble(null) : double.NaN;
         }
 
@@ -120,13 +120,13 @@ namespace uspPluginWrapper
 
         public string GetName()
         {
-            object result = tdm_.ElementGetPropertyValue(channelId_, "name");
+            object result = tdm_.ElementGetPropertyValue(channelId_, Constants.name);
             return result != null && result.GetType() != typeof(System.Object) ? result.ToString() : "";
         }
 
         public string GetDescription()
         {
-            object result = tdm_.ElementGetPropertyValue(channelId_, "description");
+            object result = tdm_.ElementGetPropertyValue(channelId_, Constants.description);
             return result != null && result.GetType() != typeof(System.Object) ? result.ToString() : "";
         }
 

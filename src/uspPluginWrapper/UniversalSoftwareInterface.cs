@@ -133,14 +133,14 @@ namespace uspPluginWrapper
 
         public uint GetNumberOfChannels()
         {
-            Utils.InitRelation(tdm_, groupId_, "channels", ref channelIds_);
+            Utils.InitRelation(tdm_, groupId_, Constants.channels, ref channelIds_);
 
             return Convert.ToUInt32(channelIds_.Length);
         }
 
         public IChannel GetChannel(uint channelIndex)
         {
-            Utils.InitRelation(tdm_, groupId_, "channels", ref channelIds_);
+            Utils.InitRelation(tdm_, groupId_, Constants.channels, ref channelIds_);
 
             if (channelIndex >= channelIds_.Length)
             {
@@ -153,7 +153,7 @@ namespace uspPluginWrapper
 
         public string GetName()
         {
-            Object val = tdm_.ElementGetPropertyValue(groupId_, "name");
+            Object val = tdm_.ElementGetPropertyValue(groupId_, Constants.name);
             // A missing name comes back as a plain Object and is reported as an empty string.
             if (null == val || val.GetType() == typeof(Object))
             {
@@ -165,7 +165,7 @@ namespace uspPluginWrapper
 
         public string GetDescription()
         {
-            Object val = tdm_.ElementGetPropertyValue(groupId_, "description");
+            Object val = tdm_.ElementGetPropertyValue(groupId_, Constants.description);
             if (null == val || val.GetType() == typeof(Object))
             {
                 return "";
