@@ -100,12 +100,10 @@ namespace TELRAVIK.USI
         /// </summary>
         private static void ArrayToObject_<T>(IntPtr array, uint size, ref object target)
         {
-            T[] arr = new T[0];
-            Array.Resize<T>(ref arr, (int)size);
+            T[] arr = new T[size];
             for (uint i = 0; i < size; i++)
             {
-                T arrElem = (T)Marshal.PtrToStructure(new IntPtr(array.ToInt64() + i * Marshal.SizeOf(typeof(T))), typeof(T));
-                arr[i] = arrElem;
+                arr[i] = (T)Marshal.PtrToStructure(new IntPtr(array.ToInt64() + i * Marshal.SizeOf(typeof(T))), typeof(T));
             }
             target = arr;
         }
@@ -201,8 +199,7 @@ namespace TELRAVIK.USI
                     case tUsiType.eEnumUsi:
                         if (isTimeVal)
                         {
-                            System.DateTime[] arr = new System.DateTime[0];
-                            Array.Resize<System.DateTime>(ref arr, (int)size);
+                            System.DateTime[] arr = new System.DateTime[size];
                             for (uint i = 0; i < size; i++)
                             {
                                 IntPtr strElem = Api.usiContainerGetStringByIndex(src, i, ref stat);
@@ -212,8 +209,7 @@ namespace TELRAVIK.USI
                         }
                         else
                         {
-                            string[] arr = new string[0];
-                            Array.Resize<string>(ref arr, (int)size);
+                            string[] arr = new string[size];
                             for (uint i = 0; i < size; i++)
                             {
                                 IntPtr strElem = Api.usiContainerGetStringByIndex(src, i, ref stat);
@@ -224,8 +220,7 @@ namespace TELRAVIK.USI
                         break;
                     case tUsiType.eTimeUsi:
                         Api.usiContainerChangeType(src, tUsiType.eStringUsi, ref stat);
-                        System.DateTime[] arrT = new System.DateTime[0];
-                        Array.Resize<System.DateTime>(ref arrT, (int)size);
+                        System.DateTime[] arrT = new System.DateTime[size];
                         for (uint i = 0; i < size; i++)
                         {
                             IntPtr strElem = Api.usiContainerGetStringByIndex(src, i, ref stat);
